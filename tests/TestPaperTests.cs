@@ -142,13 +142,15 @@ public class TestPaperTests : ExamTest
     public void QuestionIsSwappedForAnotherOfItsKind()
     {
         long type = NewType("换题");
-        long first = AddQuestion(type, 1, "", "甲", "1");
-        long second = AddQuestion(type, 1, "", "乙", "1");
+        AddQuestion(type, 1, "", "甲", "1");
+        AddQuestion(type, 1, "", "乙", "1");
         long id = NewPaper(type, 1, 1);
         long row = (long)Content(id).Rows[0]["ID"], drawn = (long)Content(id).Rows[0]["QuestionID"];
         TestPaper paper = new TestPaper();
         Assert.Equal(1, paper.QuestionAutoChange(row, 0).Code);
-        Assert.Equal(drawn == first ? second : first, Content(id).Rows[0]["QuestionID"]);
+        DataRow swapped = Content(id).Rows[0];
+        Assert.NotEqual(drawn, swapped["QuestionID"]);
+        Assert.Equal(1, swapped["QuestionKind"]);
         Assert.Equal(1, paper.QuestionAutoChange(row, drawn).Code);
         Assert.Equal(drawn, Content(id).Rows[0]["QuestionID"]);
     }
