@@ -21,12 +21,7 @@ namespace COSystemLib
         private static readonly Dictionary<string, CreateProcedureStatement> procedures = new Dictionary<string, CreateProcedureStatement>();
         private static readonly Dictionary<string, string> functions = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {
-            { "IsNull", "coalesce" }, { "Len", "length" }, { "NewID", "gen_random_uuid" }, { "SCOPE_IDENTITY", "lastval" }
-        };
-        private static readonly Dictionary<string, string> types = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
-        {
-            { "datetime", "timestamp" }, { "smalldatetime", "timestamp" }, { "nvarchar", "varchar" }, { "nchar", "char" },
-            { "ntext", "text" }, { "tinyint", "smallint" }, { "bit", "smallint" }, { "uniqueidentifier", "uuid" }
+            { "IsNull", "coalesce" }, { "NewID", "gen_random_uuid" }, { "SCOPE_IDENTITY", "lastval" }
         };
 
         private readonly NpgsqlConnection conn;
@@ -73,10 +68,10 @@ namespace COSystemLib
 
         public int RunProc(string name, ParameterList pl)
         {
-            List<KeyValuePair<string, object>> args = new List<KeyValuePair<string, object>>();
+            Dictionary<string, object> args = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             if (pl != null)
                 foreach (ParameterList.Parameter p in pl.Items)
-                    args.Add(new KeyValuePair<string, object>(p.Name, p.Value));
+                    args[p.Name] = p.Value;
             return CallProc(name, args);
         }
 
@@ -321,14 +316,14 @@ namespace COSystemLib
         private void Exec(ExecuteSpecification spec, Scope scope)
         {
             ExecutableProcedureReference proc = (ExecutableProcedureReference)spec.ExecutableEntity;
-            List<KeyValuePair<string, object>> args = proc.Parameters.Select(p => new KeyValuePair<string, object>(
-                p.Variable == null ? null : p.Variable.Name, Eval(p.ParameterValue, scope))).ToList();
-            int code = CallProc(proc.ProcedureReference.ProcedureReference.Name.BaseIdentifier.Value, args);
-            if (spec.Variable != null) scope[spec.Variable.Name].Value = code;
+            Dictionary<string, object> args = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+            foreach (ExecuteParameter p in proc.Parameters)
+                args[p.Variable.Name] = Eval(p.ParameterValue, scope);
+            CallProc(proc.ProcedureReference.ProcedureReference.Name.BaseIdentifier.Value, args);
         }
 
         /// <summary>Runs a kept procedure with its own variables; the result is its RETURN value, else 0.</summary>
-        private int CallProc(string name, List<KeyValuePair<string, object>> args)
+        private int CallProc(string name, Dictionary<string, object> args)
         {
             object source;
             using (NpgsqlCommand cmd = new NpgsqlCommand("SELECT source FROM tsql_procedure WHERE name = $1", conn, tx))
@@ -342,21 +337,15 @@ namespace COSystemLib
                 if (!procedures.TryGetValue((string)source, out proc))
                     procedures[(string)source] = proc = (CreateProcedureStatement)Parse((string)source).Batches[0].Statements[0];
             Scope scope = new Scope();
-            for (int i = 0; i < proc.Parameters.Count; i++)
+            foreach (ProcedureParameter p in proc.Parameters)
             {
-                ProcedureParameter p = proc.Parameters[i];
-                int given = -1;
-                for (int k = 0; k < args.Count; k++)
-                    if (args[k].Key == null ? k == i : string.Equals(args[k].Key, p.VariableName.Value, StringComparison.OrdinalIgnoreCase)) given = k;
-                scope[p.VariableName.Value] = new Variable
-                {
-                    Type = DbType(p.DataType),
-                    Value = given >= 0 ? args[given].Value : p.Value == null ? null : Eval(p.Value, scope)
-                };
+                object value;
+                if (!args.TryGetValue(p.VariableName.Value, out value) && p.Value != null) value = Eval(p.Value, scope);
+                scope[p.VariableName.Value] = new Variable { Type = DbType(p.DataType), Value = value };
             }
-            foreach (KeyValuePair<string, object> a in args)
-                if (a.Key != null && !scope.ContainsKey(a.Key))
-                    throw new Exception("Procedure or function " + name + " has too many arguments specified (" + a.Key + ").");
+            foreach (string given in args.Keys)
+                if (!scope.ContainsKey(given))
+                    throw new Exception("Procedure or function " + name + " has too many arguments specified (" + given + ").");
             try { RunList(proc.StatementList.Statements, scope); }
             catch (ReturnSignal r) { return r.Code; }
             return 0;
@@ -369,7 +358,6 @@ namespace COSystemLib
                 case SqlDbType.BigInt: return NpgsqlDbType.Bigint;
                 case SqlDbType.Int: return NpgsqlDbType.Integer;
                 case SqlDbType.DateTime: return NpgsqlDbType.Timestamp;
-                case SqlDbType.Decimal: return NpgsqlDbType.Numeric;
                 case SqlDbType.Float: return NpgsqlDbType.Double;
                 default: return NpgsqlDbType.Unknown;   // strings: PostgreSQL infers their type, as T-SQL converts them
             }
@@ -391,7 +379,6 @@ namespace COSystemLib
                 {
                     case NpgsqlDbType.Bigint: value = Convert.ToInt64(value, CultureInfo.InvariantCulture); break;
                     case NpgsqlDbType.Integer: value = Convert.ToInt32(value, CultureInfo.InvariantCulture); break;
-                    case NpgsqlDbType.Numeric: value = Convert.ToDecimal(value, CultureInfo.InvariantCulture); break;
                     case NpgsqlDbType.Double: value = Convert.ToDouble(value, CultureInfo.InvariantCulture); break;
                     case NpgsqlDbType.Timestamp: value = Convert.ToDateTime(value, CultureInfo.InvariantCulture); break;
                     default:
@@ -520,8 +507,7 @@ namespace COSystemLib
             {
                 SqlDataTypeReference sql = (SqlDataTypeReference)type;
                 if (sql.Parameters.Any(p => p is MaxLiteral)) return "text";
-                string name;
-                if (!types.TryGetValue(sql.Name.BaseIdentifier.Value, out name)) name = sql.Name.BaseIdentifier.Value;
+                string name = sql.SqlDataTypeOption == SqlDataTypeOption.DateTime ? "timestamp" : sql.Name.BaseIdentifier.Value;
                 return sql.Parameters.Count == 0 ? name : name + "(" + string.Join(",", sql.Parameters.Select(p => p.Value)) + ")";
             }
         }
