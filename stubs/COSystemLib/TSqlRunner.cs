@@ -219,7 +219,7 @@ namespace COSystemLib
         {
             string target = ((NamedTableReference)u.Target).SchemaObject.BaseIdentifier.Value;
             NamedTableReference table = Tables(u.FromClause.TableReferences).First(n =>
-                string.Equals(n.Alias == null ? n.SchemaObject.BaseIdentifier.Value : n.Alias.Value, target, StringComparison.OrdinalIgnoreCase)
+                string.Equals((n.Alias ?? n.SchemaObject.BaseIdentifier).Value, target, StringComparison.OrdinalIgnoreCase)
                 || string.Equals(n.SchemaObject.BaseIdentifier.Value, target, StringComparison.OrdinalIgnoreCase));
             Translator t = new Translator(this, scope);
             t.Text.Append("UPDATE ");
@@ -270,11 +270,6 @@ namespace COSystemLib
             {
                 if (c.ComputedColumnExpression != null) { computed.Add(c); continue; }
                 if (t.Text[t.Text.Length - 1] != '(') t.Text.Append(", ");
-                t.Emit(c);
-            }
-            foreach (ConstraintDefinition c in s.Definition.TableConstraints)
-            {
-                t.Text.Append(", ");
                 t.Emit(c);
             }
             t.Text.Append(")");
@@ -443,19 +438,12 @@ namespace COSystemLib
                     string text = token.Text;
                     switch (token.TokenType)
                     {
-                        case TSqlTokenType.SingleLineComment:
-                        case TSqlTokenType.MultilineComment:
-                            text = " ";
-                            break;
                         case TSqlTokenType.Variable:
                             if (!names.Contains(text)) names.Add(text);
                             text = "$" + (names.IndexOf(text) + 1);
                             break;
                         case TSqlTokenType.QuotedIdentifier:
                             text = "\"" + text.Substring(1, text.Length - 2).Replace("]]", "]").Replace("\"", "\"\"").ToLowerInvariant() + "\"";
-                            break;
-                        case TSqlTokenType.UnicodeStringLiteral:
-                            text = text.Substring(1);
                             break;
                         case TSqlTokenType.Identifier:
                             string function;
