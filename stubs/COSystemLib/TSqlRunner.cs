@@ -153,6 +153,7 @@ namespace COSystemLib
             if (e is VariableReference) return scope[((VariableReference)e).Name].Value;
             if (e is NullLiteral) return null;
             if (e is StringLiteral) return ((StringLiteral)e).Value;
+            if (e is IntegerLiteral) return long.Parse(((IntegerLiteral)e).Value, CultureInfo.InvariantCulture);
             Translator t = new Translator(this, scope);
             t.Text.Append("SELECT ");
             t.Emit(e);
