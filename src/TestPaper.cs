@@ -538,14 +538,15 @@ namespace ExamManagerLib
                 HttpContext.Current.Session["UserID"].ToString() + " \n");
 
             StringBuilder sbSys = new StringBuilder();
+            ParameterList pl = new ParameterList();
 			//赋值--试卷题型构成对象
 			int i=0;
 			while (htItem["Score"+i.ToString()] != null)
 			{
                 sbSys.Append("Insert Into Exam_TestPaperQuestionKind(TestPaperID,QuestionKind,Score,OrderID)values\n" +
                     "(@TestPaperID,'" + PublicFuction.CStrToSqlStr(htItem["QuestionKind" + i.ToString()].ToString()) + "','" +
-                    PublicFuction.CStrToSqlStr(htItem["Score" + i.ToString()].ToString()) + "'," +
-                    PublicFuction.CStrToSqlStr(htItem["OrderID" + i.ToString()].ToString()) + ")\n");
+                    PublicFuction.CStrToSqlStr(htItem["Score" + i.ToString()].ToString()) + "',@OrderID" + i.ToString() + ")\n");
+                pl.addParameter("@OrderID" + i.ToString(), SqlDbType.Int, 0, htItem["OrderID" + i.ToString()].ToString());
 				i++;
 			}
             strSql.Append(sbSys);
@@ -576,7 +577,7 @@ namespace ExamManagerLib
                 "Select  @TotalQuestion=Count(*) From Exam_TestPaperContent Where  TestPaperID=@TestPaperID And PaperCountID=1 \n");
 			strSql.Append("Update Exam_TestPaper Set TotalQuestion=@TotalQuestion  Where ID=@TestPaperID \n Select @TotalQuestion As TotalQuestion,@QuestionCount As QuestionCount \nCommit Transaction");
 			DataTable dtCount=new DataTable();
-			rc=DataSource.Query(strSql.ToString(),null,dtCount);
+			rc=DataSource.Query(strSql.ToString(),pl,dtCount);
 			
 			return (dtCount.Rows.Count >0)? dtCount.Rows[0][0].ToString() +"#"+ dtCount.Rows[0][1].ToString():"0#0";
 			
@@ -658,12 +659,14 @@ namespace ExamManagerLib
 			strSql += " IF Not Exists(Select * From Exam_UserTestPaper Where TestPaperID=@TestPaperID )\n Begin \n"+
 				" Delete Exam_TestPaperQuestionKind Where TestPaperID=@TestPaperID \n";
 			StringBuilder sbSys=new StringBuilder();
+			ParameterList pl=new ParameterList();
 			int i=0;
 			while (htItem["Score"+i.ToString()] != null)
 			{
 				sbSys.Append("Insert Into Exam_TestPaperQuestionKind(TestPaperID,QuestionKind,Score,OrderID)values\n" +
 					"(@TestPaperID,'"+ PublicFuction.CStrToSqlStr(htItem["QuestionKind"+i.ToString()].ToString())  +"','"+ PublicFuction.CStrToSqlStr(htItem["Score"+i.ToString()].ToString()) 
-					+"',"+ PublicFuction.CStrToSqlStr(htItem["OrderID"+i.ToString()].ToString()) +")\n");
+					+"',@OrderID"+ i.ToString() +")\n");
+				pl.addParameter("@OrderID"+i.ToString(),SqlDbType.Int,0,htItem["OrderID"+i.ToString()].ToString());
 				i++;
 			}
 			strSql += sbSys;
@@ -686,7 +689,7 @@ namespace ExamManagerLib
 			
 			DataTable dtCount = new System.Data.DataTable();
 			
-			DataSource.Query(strSql,null,dtCount);
+			DataSource.Query(strSql,pl,dtCount);
 			return (dtCount.Rows.Count >0)? dtCount.Rows[0][0].ToString() +"#"+ dtCount.Rows[0][1].ToString():"0#0";
 		}
 
