@@ -156,19 +156,19 @@ Commit Transaction");
  Select @CheckUserID = CheckUserID 
  From Exam_TestPaper 
  Where ID = " + TestPaperID.ToString() + @"
- if exists ( select 1 from Exam_UserTestPaper where id in ( " + IDS + @")) 
+ if exists ( select 1 from Exam_UserTestPaper where TestPaperID = @TestPaperID And UserID in ( " + IDS + @")) 
  Begin 
      Update Exam_UserTestPaper Set PlanExamBeginDate =@PlanExamBeginDate, PlanExamEndDate = @PlanExamEndDate
-     Where ID in (" + IDS + @") 
+     Where TestPaperID = @TestPaperID And UserID in (" + IDS + @") 
  End 
- Else 
      Insert Into Exam_UserTestPaper ( 
      UserID,TestPaperID,PaperCountID,TestCount,TestStatus,PlanExamBeginDate,PlanExamEndDate,TotalScore,CheckUserID ) 
      Select UserID ," + TestPaperID.ToString() + @" ,1,1,2,@PlanExamBeginDate,@PlanExamEndDate,0,@CheckUserID 
      From System_Users 
-     Where UserID IN(" + IDS + @")  
+     Where UserID IN(" + IDS + @") And UserID Not In (Select UserID From Exam_UserTestPaper Where TestPaperID = @TestPaperID) 
 ");
             ParameterList pl = new ParameterList();
+            pl.addParameter("@TestPaperID", System.Data.SqlDbType.BigInt, 0, TestPaperID.ToString());
             pl.addParameter("@PlanExamBeginDate", System.Data.SqlDbType.VarChar, 50, PlanExamBeginDate ?? string.Empty);
             pl.addParameter("@PlanExamEndDate", System.Data.SqlDbType.VarChar, 50, PlanExamEndDate ?? string.Empty);
             System.Data.DataTable DT = new DataTable();

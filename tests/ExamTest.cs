@@ -25,12 +25,10 @@ public abstract class ExamTest
         const string department = "Insert Into System_Department(DepartmentName) Values(@Text) Select SCOPE_IDENTITY()";
         Department = Convert.ToInt64(Run(department, 0, "教务处"));
         OtherDepartment = Convert.ToInt64(Run(department, 0, "后勤处"));
-        // user IDs apart from the examinee papers' IDs, which ArrangeUserID also takes
-        const string user = "Set Identity_Insert System_Users On "
-            + "Insert Into System_Users(UserID,Account,UserName,DepartmentID) Values(@ID,@Text,@Text,@ID2) Select @ID";
-        Teacher = (long)Run(user, 1001, "teacher", Department);
-        Student = (long)Run(user, 1002, "student", Department);
-        Outsider = (long)Run(user, 1003, "outsider", OtherDepartment);
+        const string user = "Insert Into System_Users(Account,UserName,DepartmentID) Values(@Text,@Text,@ID) Select SCOPE_IDENTITY()";
+        Teacher = Convert.ToInt64(Run(user, Department, "teacher"));
+        Student = Convert.ToInt64(Run(user, Department, "student"));
+        Outsider = Convert.ToInt64(Run(user, OtherDepartment, "outsider"));
     }
 
     protected ExamTest()
@@ -50,13 +48,12 @@ public abstract class ExamTest
     }
 
     /// <summary>Runs new SQL (the host program's rows, or what no query of the library shows)
-    /// with @ID, @Text and @ID2 bound; returns the first value it selects.</summary>
-    protected static object Run(string sql, long id, string text = "", long id2 = 0)
+    /// with @ID and @Text bound; returns the first value it selects.</summary>
+    protected static object Run(string sql, long id, string text = "")
     {
         ParameterList pl = new ParameterList();
         pl.addParameter("@ID", SqlDbType.BigInt, 0, id.ToString());
         pl.addParameter("@Text", SqlDbType.VarChar, 400, text);
-        pl.addParameter("@ID2", SqlDbType.BigInt, 0, id2.ToString());
         DataTable dt = new DataTable();
         Assert.Equal(1, DataSource.Query(sql, pl, dt).Code);
         return dt.Rows[0][0];

@@ -37,18 +37,19 @@ public class UserTestPaperTests : ExamTest
         Func<bool> studentFree = () => examinees.QueryArrangeUsers(paper.ToString(), null).Rows.Cast<DataRow>().Any(r => (long)r["ID"] == Student);
         object logged = Run("Select Count(*) From System_OperationLog Where UserID=@ID", Teacher);
         Assert.True(studentFree());
+        examinees.ArrangeUserID(Student.ToString(), (int)paper, "2026-02-01", "2026-02-02");
         Assert.Equal("安排考生成功！", examinees.ArrangeUserID(Student + "," + Outsider, (int)paper, "2026-03-01 08:00", "2026-03-01 10:00"));
         Assert.False(studentFree());
         DataRow[] rows = examinees.Query(" And A.TestPaperID=" + paper).Rows.Cast<DataRow>().ToArray();
         Assert.Equal(new object[] { 2, 2 }, rows.Select(r => r["TestStatus"]));
-        Assert.Equal(new DateTime(2026, 3, 1, 8, 0, 0), rows[0]["PlanExamBeginDate"]);
+        Assert.All(rows, r => Assert.Equal(new DateTime(2026, 3, 1, 8, 0, 0), r["PlanExamBeginDate"]));
         Assert.Equal("teacher", rows[0]["CheckUserName"]);
         long id = (long)rows.Single(r => (long)r["UserID"] == Student)["ID"];
         Assert.Equal("100§考试报名审核成功！", examinees.CheckUsers(id.ToString()));
         Assert.Equal(Run("Select ID From System_TimeMessage Where TypeID=10053705 And WorkID=@ID", id), Row(id)["WakeID"]);
         Assert.Equal("100§删除成功！", examinees.Del(id.ToString()));
         Assert.Empty(examinees.MyQuery(" And A.ID=" + id).Rows);
-        Assert.Equal((long)logged + 3, Run("Select Count(*) From System_OperationLog Where UserID=@ID", Teacher));
+        Assert.Equal((long)logged + 4, Run("Select Count(*) From System_OperationLog Where UserID=@ID", Teacher));
     }
 
     [Fact]

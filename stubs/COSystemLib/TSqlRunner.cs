@@ -93,8 +93,8 @@ namespace COSystemLib
         {
             if (s is BeginEndBlockStatement)
                 RunList(((BeginEndBlockStatement)s).StatementList.Statements, scope);
-            else if (s is BeginTransactionStatement || s is CommitTransactionStatement || s is SetIdentityInsertStatement)
-                return;   // the whole call is one transaction already; identity columns take given values
+            else if (s is BeginTransactionStatement || s is CommitTransactionStatement)
+                return;   // the whole call is one transaction already
             else if (s is DeclareVariableStatement)
             {
                 foreach (DeclareVariableElement d in ((DeclareVariableStatement)s).Declarations)
