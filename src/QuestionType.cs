@@ -30,7 +30,7 @@ namespace ExamManagerLib
             {
                 strSQL += Condition;
             }
-            strSQL += "Order By OrderStr";
+            strSQL += " Order By OrderStr";
 
             DataTable dt = new DataTable();
             COSystemLib.DataSource.Query(strSQL, null, dt);

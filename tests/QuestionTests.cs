@@ -17,6 +17,7 @@ public class QuestionTests : ExamTest
         DataRow row = types.Query(" And A.ID=" + child + " ").Rows[0];
         Assert.Equal(2, row["Layer"]);
         Assert.Equal(top, row["ParentID"]);
+        Assert.Equal(child, types.Query(" And A.ParentID=" + top + " And A.Layer=A.Layer").Rows[0]["ID"]);
         Assert.Equal(1, types.Edit("唐诗", child).Code);
         Assert.Equal("唐诗", types.Query(" And A.ID=" + child + " ").Rows[0]["QuestionTypeName"]);
         Assert.Equal(1, types.Del(child).Code);
