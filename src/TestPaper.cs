@@ -285,6 +285,7 @@ namespace ExamManagerLib
 			
 			string vTesterID, vTesterAnswer, vTesterScore, vIsCorrect, vIsCheck;
 			this.GetUserAnswer(dr["ID"].ToString(),dtAnswer,out vTesterID, out vTesterAnswer, out vTesterScore, out vIsCorrect, out vIsCheck);
+			vTesterAnswer=vTesterAnswer.Replace("\\","\\\\").Replace("\"","\\\"").Replace("\r","\\r").Replace("\n","\\n");
 			switch(ExamFlag)
 			{
 				case 0:			//做题模式.
@@ -447,7 +448,7 @@ namespace ExamManagerLib
 					break;
 				
 				case "4":		//问答题
-					Answer=dr["Answer"].ToString();
+					Answer=PublicFunction.ToHtml(dr["Answer"].ToString().Replace("\"","\\\""));
 					QuestionItem="null";
 					break;
 				default: return;

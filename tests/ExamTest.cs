@@ -107,7 +107,7 @@ public abstract class ExamTest
         long type = NewType("考试");
         AddQuestion(type, 1, "", "甲", "0", "乙", "1", "丙", "0");
         AddQuestion(type, 2, "", "甲", "1", "乙", "0", "丙", "1");
-        AddQuestion(type, 4, "要点");
+        AddQuestion(type, 4, "\"要点\"");
         return NewPaper(type, 1, 1, 2, 4);
     }
 

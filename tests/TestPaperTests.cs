@@ -93,7 +93,7 @@ public class TestPaperTests : ExamTest
             + "\\{KindName:\"多选题\".*Index:2,.*\\{KindName:\"问答题\".*Index:3,.*\\]\\}\\]\\}$", json);
         Assert.Contains("Score:\"5\",Answer:\"B\",TesterAnswer:\"\",Item:[{ID:", json);
         Assert.Contains("Answer:\"A、C\"", json);
-        Assert.Contains("Score:\"10\",Answer:\"要点\",TesterAnswer:\"\",Item:null}", json);
+        Assert.Contains("Score:\"10\",Answer:\"\\\"要点\\\"\",TesterAnswer:\"\",Item:null}", json);
     }
 
     [Fact]
@@ -101,6 +101,7 @@ public class TestPaperTests : ExamTest
     {
         long[] exam = BeginExam();
         Assert.Equal(1, new UserTestPaperAnser().Anser((long)Content(exam[0]).Rows[0]["ID"], exam[1], "A").Code);
+        Assert.Equal(1, new UserTestPaperAnser().Anser((long)Content(exam[0]).Rows[2]["ID"], exam[1], "说\"是\"").Code);
         TestPaper paper = new TestPaper { ExamFlag = 1 };
         paper.config.UserTestPaperID = exam[1];
         paper.config.Set(exam[0]);
@@ -108,6 +109,7 @@ public class TestPaperTests : ExamTest
         Assert.Matches("TesterID:\"\\d+\",Answer:\"A\",TesterAnswer:\"A\",Item:", json);
         Assert.DoesNotContain("\"B\"", json);
         Assert.DoesNotContain("A、C", json);
+        Assert.Contains("TesterAnswer:\"说\\\"是\\\"\",Item:null", json);
         paper.ExamFlag = 2;
         json = paper.GetPaperContent(exam[0], 1);
         Assert.Matches("Answer:\"B\",TesterID:\"\\d+\",TesterAnswer:\"A\",TesterScore:\"0\",IsCorrect:\"0\",IsCheck:\"1\",", json);
