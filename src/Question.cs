@@ -140,7 +140,7 @@ namespace ExamManagerLib
                             }
                         }
                     }
-                    Answer = !dr["QuestionKind"].ToString().Equals("3") && Answer.Length > 0 ? Answer.Substring(0, Answer.Length - 1) : Answer;
+                    Answer = !dr["QuestionKind"].ToString().Equals("3") && Answer.EndsWith("、") ? Answer.Substring(0, Answer.Length - 1) : Answer;
                     QuestionItem = drs.Length > 0 ? sb.ToString().Substring(0, sb.ToString().Length - 1) + "]" : QuestionItem;
                     break;
                 case "4":

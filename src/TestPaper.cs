@@ -234,7 +234,7 @@ namespace ExamManagerLib
 				sb.Append("},");
 				
 			}
-			sb.Remove(sb.ToString().Length-1,1);
+			if (dt.Rows.Count > 0) sb.Remove(sb.ToString().Length-1,1);
 			sb.Append("]}");
 
 			return sb.ToString();
@@ -325,7 +325,7 @@ namespace ExamManagerLib
 		private string GetRoundQuestion(DataRow[] dr, DataTable dtItem, DataTable dtAnswer, int Index)
 		{
 			StringBuilder sb=new StringBuilder();
-			Random ran=new Random();
+			Random ran=new Random(Guid.NewGuid().GetHashCode());
 			StringBuilder RoundQuestionIndex=new StringBuilder();
 			
 			/// 获取无序不重复的试题Index
@@ -370,7 +370,7 @@ namespace ExamManagerLib
 		{
 			Answer=(drItem.Length > 0)? "": "null";
 			StringBuilder sb=new StringBuilder();
-			Random ran=new Random();
+			Random ran=new Random(Guid.NewGuid().GetHashCode());
 			StringBuilder RoundQuestionItemIndex=new StringBuilder();
 			
 			/// 获取无序不重复的试题选项Index
@@ -443,7 +443,7 @@ namespace ExamManagerLib
 							}
 						}
 					}
-					Answer=(!dr["QuestionKind"].ToString().Equals("3") && Answer.Length >0)? Answer.Substring(0,Answer.Length-1): Answer;
+					Answer=(!dr["QuestionKind"].ToString().Equals("3") && Answer.EndsWith("、"))? Answer.Substring(0,Answer.Length-1): Answer;
 					QuestionItem=(drItem.Length>0)? sb.ToString().Substring(0,sb.ToString().Length-1)+"]":QuestionItem;
 					break;
 				

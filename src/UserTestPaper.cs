@@ -204,7 +204,7 @@ Commit Transaction");
  10053705,A.ID,GetDate(),GetDate(),GetDate(),'' ,0 
  From Exam_UserTestPaper A 
  Left Join Exam_TestPaper B On A.TestPaperID=B.ID 
- Where A.TestStatus IN(2) And A.ID IN (" + IDS + @") 
+ Where A.TestStatus IN(2) And A.WakeID Is Null And A.ID IN (" + IDS + @") 
  Update Exam_UserTestPaper Set WakeID=B.ID 
  From Exam_UserTestPaper A Left Join System_TimeMessage B On B.TypeID=10053705 And B.WorkID=A.ID 
 Where A.ID IN (" + IDS + @") 
