@@ -1,5 +1,5 @@
 // Shared by the tests: db/ExamManager.sql loaded once into the fresh database that EXAM_DB names,
-// the host program's departments and users, a page's session, and the rows the jobs start from,
+// the host program's departments and users, a page's session, and the rows the tests start from,
 // made through ExamManagerLib's own classes.
 using System;
 using System.Collections;

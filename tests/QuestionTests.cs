@@ -1,4 +1,4 @@
-// Jobs 1-6: question types, the type tree, the question bank, practice JSON, import, error log.
+// Question types, the type tree, the question bank, practice JSON, import, error log.
 using System.Collections;
 using System.Data;
 using System.Linq;

@@ -1,4 +1,4 @@
-// Jobs 7-9: test paper setup, paper content JSON, swapping a question.
+// Test paper setup, paper content JSON, swapping a question.
 using System.Collections;
 using System.Data;
 using System.Linq;

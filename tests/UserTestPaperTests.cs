@@ -1,4 +1,4 @@
-// Jobs 10-13: applying, examinee management, taking an exam, marking.
+// Applying, examinee management, taking an exam, marking.
 using System;
 using System.Data;
 using System.Linq;
