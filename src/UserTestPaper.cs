@@ -97,9 +97,7 @@ Delete Exam_UserTestPaperAnswer where UserTestPaperID in (" + IDS + ") \n" +
 @"Delete Exam_UserTestPaper 
   Where ID IN(" + IDS + @")  
 Commit Transaction");
-            System.Data.DataTable DT = new DataTable();
-            ReturnCode RC = new ReturnCode();
-            RC = DataSource.Execute(SqlString.ToString());
+            ReturnCode RC = DataSource.Execute(SqlString.ToString());
             if (RC.Code > 0)
             {
                 //插入操作日志
@@ -171,9 +169,7 @@ Commit Transaction");
             pl.addParameter("@TestPaperID", System.Data.SqlDbType.BigInt, 0, TestPaperID.ToString());
             pl.addParameter("@PlanExamBeginDate", System.Data.SqlDbType.VarChar, 50, PlanExamBeginDate ?? string.Empty);
             pl.addParameter("@PlanExamEndDate", System.Data.SqlDbType.VarChar, 50, PlanExamEndDate ?? string.Empty);
-            System.Data.DataTable DT = new DataTable();
-            ReturnCode RC = new ReturnCode();
-            RC = DataSource.Execute(SqlString.ToString(), pl);
+            ReturnCode RC = DataSource.Execute(SqlString.ToString(), pl);
             if (RC.Code > 0)
             {
                 //插入操作日志
@@ -209,9 +205,7 @@ Commit Transaction");
  From Exam_UserTestPaper A Left Join System_TimeMessage B On B.TypeID=10053705 And B.WorkID=A.ID 
 Where A.ID IN (" + IDS + @") 
 ");
-            System.Data.DataTable DT = new DataTable();
-            ReturnCode RC = new ReturnCode();
-            RC = DataSource.Execute(SqlString.ToString());
+            ReturnCode RC = DataSource.Execute(SqlString.ToString());
             if (RC.Code > 0)
             {
                 //插入操作日志
@@ -245,8 +239,7 @@ Update Exam_UserTestPaper
  Select (Case When @ExamBeginDate Is Null OR DateDiff(y,@ExamBeginDate,'1900-01-01')=0 Then '" + ExamBeginDate.ToString("yyyy-MM-dd HH:mm:ss") + @"' Else @ExamBeginDate End) 
 ");
             System.Data.DataTable DT = new DataTable();
-            COSystemLib.Base.ReturnCode RC = new COSystemLib.Base.ReturnCode();
-            RC = DataSource.Query(SqlString.ToString(), null, DT);
+            COSystemLib.Base.ReturnCode RC = DataSource.Query(SqlString.ToString(), null, DT);
 
             if (RC.Code > 0)
             {
