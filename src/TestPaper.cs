@@ -14,7 +14,7 @@ namespace ExamManagerLib
 	public class TestPaper : BusinessBase
 	{
 		public int ExamFlag = 0;
-		public TestPaper.Config config = new TestPaper.Config();
+		public Config config = new Config();
 
 		public TestPaper():base("Exam_TestPaper") 
 		{	 }
@@ -173,7 +173,7 @@ namespace ExamManagerLib
 			catch (Exception ex)
 			{
 				rc.Code = -999;
-				rc.Summary = ex.Message.ToString();
+				rc.Summary = ex.Message;
 			}
 			return rc;
 		}
@@ -720,10 +720,9 @@ namespace ExamManagerLib
 		public bool IsTestee(string TestPaperID)
 		{
 			bool flag = false;
-			DataTable dt=new System.Data.DataTable();
 			long vTestPaperID;
 			long.TryParse(TestPaperID, out vTestPaperID);
-			dt=Query(" AND a.ID = "+vTestPaperID);
+			DataTable dt=Query(" AND a.ID = "+vTestPaperID);
 			if(dt!=null && dt.Rows.Count>0)
 			{
 				if(dt.Rows[0]["Testee"].ToString().Equals("1"))
@@ -759,8 +758,8 @@ namespace ExamManagerLib
 				DataTable dt  = new TestPaper().Query(" And A.ID="+ TestPaperID);
 				if (dt.Rows.Count >0)
 				{
-					QuestionRandom = (dt.Rows[0]["QuestionRandom"].ToString().Equals("1"))? true:false;
-					QuestionItemRandom = (dt.Rows[0]["QuestionItemRandom"].ToString().Equals("1"))? true:false;
+					QuestionRandom = dt.Rows[0]["QuestionRandom"].ToString().Equals("1");
+					QuestionItemRandom = dt.Rows[0]["QuestionItemRandom"].ToString().Equals("1");
 				}
 			}
 			
